@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace NoNameConf
+{
+    public partial class App : Application
+    {
+    }
+}
