@@ -56,7 +56,7 @@ namespace NoNameConf
                 {
                     // Errors are ignored, for example when a process has already exited or cannot
                     // be ended. The wait is capped at 2.5 s per process.
-                    try { p.Kill(); p.WaitForExit(2500); } catch { }
+                    try { p.Kill(); p.WaitForExit(2500); } catch { } finally { p.Dispose(); }
                 }
             }
         }
